@@ -1,0 +1,13 @@
+namespace Jellyfin.Plugin.Multilang.Services.Providers;
+
+/// <summary>
+/// Classification for a failed provider request.
+/// </summary>
+public enum ProviderFailureKind
+{
+    /// <summary>Retry later.</summary>
+    Retryable = 0,
+
+    /// <summary>Do not retry.</summary>
+    Terminal = 1,
+}
