@@ -37,7 +37,7 @@ namespace Jellyfin.Plugin.WatchOrders.Api;
 /// </summary>
 [ApiController]
 [Route("WatchOrders")]
-public sealed class WatchOrdersController : ControllerBase
+public sealed partial class WatchOrdersController : ControllerBase
 {
     /// <summary>
     /// Persisted sets, orders, entries, per-user hidden flags and preferences; every read and every
@@ -52,7 +52,7 @@ public sealed class WatchOrdersController : ControllerBase
     private readonly WatchOrderProgressService _progress;
     /// <summary>
     /// The authorization context and user manager are used only by GetUser; the library manager is
-    /// used only by EnrichReference.
+    /// used only by EnrichReference and SearchItems (WatchOrdersController.2.cs).
     /// </summary>
     private readonly IAuthorizationContext _authorizationContext;
     private readonly IUserManager _userManager;
@@ -83,6 +83,7 @@ public sealed class WatchOrdersController : ControllerBase
     }
 
     [HttpGet("Native/FolderIds")]
+    [HttpGet("Native/OrderedContainerIds")]
     public async Task<IActionResult> GetNativeFolderIds()
     {
         var user = await GetUser().ConfigureAwait(false);
