@@ -422,15 +422,15 @@ public sealed class MultilangController : ControllerBase
             totalSw.Stop();
             _itemsProxyCache.RecordRequest(
                 proxyRequest.NormalizedUrlForCache,
-                CacheHit: true,
-                CacheStored: false,
-                StatusCode: 200,
-                ItemCount: cached.ItemCount,
-                TotalMs: totalSw.ElapsedMilliseconds,
-                UpstreamMs: 0,
-                TransformMs: totalSw.ElapsedMilliseconds,
-                ResponseBytes: cached.SizeBytes,
-                JoinedExistingRequest: false);
+                cacheHit: true,
+                cacheStored: false,
+                statusCode: 200,
+                itemCount: cached.ItemCount,
+                totalMs: totalSw.ElapsedMilliseconds,
+                upstreamMs: 0,
+                transformMs: totalSw.ElapsedMilliseconds,
+                sizeBytes: cached.SizeBytes,
+                inFlightCoalesced: false);
 
             return Content(cachedTransform.Body, cached.ContentType);
         }
@@ -443,15 +443,15 @@ public sealed class MultilangController : ControllerBase
                 var genreBytes = Encoding.UTF8.GetByteCount(genresBody);
                 _itemsProxyCache.RecordRequest(
                     proxyRequest.NormalizedUrlForCache,
-                    CacheHit: false,
-                    CacheStored: false,
-                    StatusCode: 200,
-                    ItemCount: ItemsProxyTransformer.CountRootArrayItems(genresBody),
-                    TotalMs: totalSw.ElapsedMilliseconds,
-                    UpstreamMs: 0,
-                    TransformMs: totalSw.ElapsedMilliseconds,
-                    ResponseBytes: genreBytes,
-                    JoinedExistingRequest: false);
+                    cacheHit: false,
+                    cacheStored: false,
+                    statusCode: 200,
+                    itemCount: ItemsProxyTransformer.CountRootArrayItems(genresBody),
+                    totalMs: totalSw.ElapsedMilliseconds,
+                    upstreamMs: 0,
+                    transformMs: totalSw.ElapsedMilliseconds,
+                    sizeBytes: genreBytes,
+                    inFlightCoalesced: false);
                 return Content(genresBody, "application/json");
             }
         }
@@ -545,15 +545,15 @@ public sealed class MultilangController : ControllerBase
 
         _itemsProxyCache.RecordRequest(
             proxyRequest.NormalizedUrlForCache,
-            CacheHit: false,
-            CacheStored: cacheStored,
-            StatusCode: coalesced.Response.StatusCode,
-            ItemCount: itemIds.Length,
-            TotalMs: totalSw.ElapsedMilliseconds,
-            UpstreamMs: upstreamSw.ElapsedMilliseconds,
-            TransformMs: transformMs,
-            ResponseBytes: responseBytes,
-            JoinedExistingRequest: coalesced.JoinedExistingRequest);
+            cacheHit: false,
+            cacheStored: cacheStored,
+            statusCode: coalesced.Response.StatusCode,
+            itemCount: itemIds.Length,
+            totalMs: totalSw.ElapsedMilliseconds,
+            upstreamMs: upstreamSw.ElapsedMilliseconds,
+            transformMs: transformMs,
+            sizeBytes: responseBytes,
+            inFlightCoalesced: coalesced.JoinedExistingRequest);
 
         return new ContentResult
         {

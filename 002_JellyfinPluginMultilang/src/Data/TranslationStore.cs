@@ -365,6 +365,8 @@ UPDATE facts SET missing_checked_at = 0 WHERE item_id IN
         EnsureColumn(con, "assets", "provider", "TEXT NOT NULL DEFAULT ''");
         cmd.CommandText = "UPDATE assets SET source_url = path WHERE source_url = '' AND (path_low LIKE 'https://%' OR path_low LIKE 'http://%');";
         cmd.ExecuteNonQuery();
+        cmd.CommandText = "CREATE TABLE IF NOT EXISTS collection_movies (item_id TEXT PRIMARY KEY, collection_tmdb_id TEXT NOT NULL);";
+        cmd.ExecuteNonQuery();
     }
 
     public void ResetAll()
@@ -545,7 +547,34 @@ ON CONFLICT(item_id) DO UPDATE SET
             cmd.Parameters.AddWithValue("$missing_checked_at", missingCheckedAt);
             cmd.Parameters.AddWithValue("$full_checked_at", fullCheckedAt);
             cmd.ExecuteNonQuery();
+            if (item.Kind == "movie")
+            {
+                // The movie's TMDB collection, for rules that do not trust TMDB collections.
+                using var member = tx.Connection!.CreateCommand();
+                member.Transaction = tx;
+                member.CommandText = "INSERT OR REPLACE INTO collection_movies(item_id, collection_tmdb_id) VALUES($item_id, $collection);";
+                member.Parameters.AddWithValue("$item_id", item.ItemId);
+                member.Parameters.AddWithValue("$collection", item.CollectionTmdbId ?? string.Empty);
+                member.ExecuteNonQuery();
+            }
         });
+    }
+
+    /// <summary>Item ids of the movies last refreshed as members of a TMDB collection.</summary>
+    public string[] GetCollectionMovies(string? collectionTmdbId)
+    {
+        using var con = Open();
+        con.Open();
+        using var cmd = con.CreateCommand();
+        cmd.CommandText = "SELECT item_id FROM collection_movies WHERE collection_tmdb_id = $collection;";
+        cmd.Parameters.AddWithValue("$collection", collectionTmdbId ?? string.Empty);
+        using var reader = cmd.ExecuteReader();
+        var ids = new List<string>();
+        while (reader.Read())
+        {
+            ids.Add(reader.GetString(0));
+        }
+        return ids.ToArray();
     }
 
     public FactsData? GetFacts(string itemId)
@@ -826,12 +855,12 @@ WHERE item_id IN ({idPlaceholders}) AND lang IN ({langPlaceholders});";
                 langs2 = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
                 result[itemId] = langs2;
             }
-            if (!langs2.TryGetValue(lang, out var kinds))
+            if (!langs2.TryGetValue(kind, out var kinds))
             {
                 kinds = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                langs2[lang] = kinds;
+                langs2[kind] = kinds;
             }
-            kinds[kind] = path;
+            kinds[lang] = path;
         }
         return result;
     }

@@ -299,7 +299,11 @@ public sealed class ItemsProxyTransformer
     public static IReadOnlyList<string> GetActionList(UserRulesDocument rules, UserCategoryRule? category, string field)
     {
         var actions = category is null ? rules.FallbackFieldActions : category.FieldActionLists;
-        return actions is not null && actions.TryGetValue(field, out var value) ? value : ["Jellyfin"];
+        var list = actions is not null && actions.TryGetValue(field, out var value) ? value : ["Jellyfin"];
+        // A category's "Fallback" action continues with the fallback lists.
+        return category is not null && list.Contains(MultilangConstants.FallbackAction)
+            ? [.. list.TakeWhile(a => a != MultilangConstants.FallbackAction), .. GetActionList(rules, null, field)]
+            : list;
     }
 
     public static ItemsProxyResolvedText ResolveField(string field, IReadOnlyList<string> actions, FactsData facts, Dictionary<string, Dictionary<string, string>>? byLang, Action<ItemsProxyResolutionAttempt>? trace = null)

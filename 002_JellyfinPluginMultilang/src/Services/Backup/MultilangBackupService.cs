@@ -8,6 +8,7 @@ using System.Text.Json;
 using Jellyfin.Plugin.Multilang.Configuration;
 using Jellyfin.Plugin.Multilang.Data;
 using Jellyfin.Plugin.Multilang.Rules;
+using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Library;
 
 namespace Jellyfin.Plugin.Multilang.Services.Backup;
@@ -301,6 +302,11 @@ public sealed partial class MultilangBackupService
 
         return count;
     }
+
+    private HashSet<string> GetLiveItemIds()
+        => _libraryManager.GetItemList(new InternalItemsQuery { Recursive = true })
+            .Select(item => TranslationStore.ToItemId32(item.Id))
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
     private HashSet<string> GetExistingUserIds()
         => _userManager.GetUsersIds().Select(id => id.ToString("N")).ToHashSet(StringComparer.OrdinalIgnoreCase);

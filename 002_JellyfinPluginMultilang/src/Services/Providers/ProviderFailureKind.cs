@@ -10,4 +10,7 @@ public enum ProviderFailureKind
 
     /// <summary>Do not retry.</summary>
     Terminal = 1,
+
+    /// <summary>The request failed before an answer arrived.</summary>
+    Transport = 2,
 }

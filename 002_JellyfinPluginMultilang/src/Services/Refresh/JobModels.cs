@@ -13,8 +13,11 @@ public enum RefreshJobType
     /// <summary>Fetch/save data when it is missing.</summary>
     Missing = 1,
 
+    /// <summary>Fetch/save data that is missing or due, for an item that already has data.</summary>
+    Upgrade = 2,
+
     /// <summary>Fetch/save data, then aggregate.</summary>
-    Full = 2,
+    Full = 3,
 }
 
 /// <summary>

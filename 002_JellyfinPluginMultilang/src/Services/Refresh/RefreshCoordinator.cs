@@ -184,7 +184,7 @@ public sealed class RefreshCoordinator : IDisposable
 
 public sealed record RefreshItemInfo(
     string ItemId, string? TmdbId, string? Kind, RefreshWorkClass WorkClass,
-    int SeasonNumber, int EpisodeNumber, string? AudioLanguage, string DisplayName);
+    int SeasonNumber, int EpisodeNumber, string? AudioLanguage, string DisplayName, string? CollectionTmdbId = null);
 
 public sealed record RefreshQueueEntry(string ItemId, string SourceTier, string WorkClass, string JobType, long Sequence);
 

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Jellyfin.Data.Enums;
 using Jellyfin.Plugin.Multilang.Configuration;
 using Jellyfin.Plugin.Multilang.Data;
 using Jellyfin.Plugin.Multilang.Services.Providers;
@@ -265,7 +266,7 @@ public sealed class RefreshService
 
         var existing = _store.GetExistingFactsItemIds(ids);
         var queued = false;
-        var tier = ids.Length <= 5 ? RefreshSourceTier.OnDemand : RefreshSourceTier.Background;
+        var tier = ids.Length <= 5 ? RefreshSourceTier.OnTheFly : RefreshSourceTier.Background;
         foreach (var itemIdString in ids)
         {
             if (existing.Contains(itemIdString))
@@ -324,6 +325,15 @@ public sealed class RefreshService
         return await _fetcher.RefreshAsync(item, cfg, jobType, cancellationToken).ConfigureAwait(false);
     }
 
+    private List<RefreshItemInfo> GetAllItemsWithTmdbId()
+    {
+        return BuildItemInfos(_libraryManager.GetItemList(new InternalItemsQuery
+        {
+            IncludeItemTypes = [BaseItemKind.Movie, BaseItemKind.Series, BaseItemKind.Season, BaseItemKind.Episode, BaseItemKind.BoxSet],
+            Recursive = true
+        })).ToList();
+    }
+
     private IEnumerable<RefreshItemInfo> BuildItemInfos(IEnumerable<BaseItem> items)
     {
         foreach (var item in items)
@@ -364,7 +374,7 @@ public sealed class RefreshService
                 }
                 else if (!string.IsNullOrWhiteSpace(tmdbId))
                 {
-                    yield return new RefreshItemInfo(itemId, tmdbId.Trim(), "movie", RefreshWorkClass.Movies, 0, 0, string.Empty, item.Name ?? string.Empty);
+                    yield return new RefreshItemInfo(itemId, tmdbId.Trim(), "movie", RefreshWorkClass.Movies, 0, 0, string.Empty, item.Name ?? string.Empty, tmdbCollectionId?.Trim());
                 }
             }
         }
