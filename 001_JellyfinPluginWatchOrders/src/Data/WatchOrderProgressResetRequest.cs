@@ -1,0 +1,3 @@
+namespace Jellyfin.Plugin.WatchOrders.Data;
+
+public sealed record WatchOrderProgressResetRequest(string ParentId, string? ItemId = null);
