@@ -5,6 +5,7 @@
 // Start: dotnet run --project stubs/JellyfinHost -- --data <folder> --urls http://127.0.0.1:8096
 using System.Reflection;
 using JellyfinHost;
+using Microsoft.AspNetCore.Authentication;
 using MediaBrowser.Common.Configuration;
 using MediaBrowser.Common.Plugins;
 using MediaBrowser.Controller;
@@ -61,6 +62,8 @@ services.AddSingleton(users).AddSingleton<IUserManager>(users);
 services.AddSingleton(userData).AddSingleton<IUserDataManager>(userData);
 services.AddSingleton<SessionManager>().AddSingleton<ISessionManager>(sp => sp.GetRequiredService<SessionManager>());
 services.AddSingleton<IAuthorizationContext, AuthorizationContext>();
+services.AddAuthentication(JellyfinHost.AuthenticationHandler.Scheme)
+    .AddScheme<AuthenticationSchemeOptions, JellyfinHost.AuthenticationHandler>(JellyfinHost.AuthenticationHandler.Scheme, null);
 services.AddSingleton<ILocalizationManager>(localization);
 services.AddSingleton<IXmlSerializer>(xml);
 services.AddHttpClient();
