@@ -47,7 +47,10 @@
             });
         },
         ajax: function (request) { return this.fetch(request); },
-        getJSON: function (url) { return this.fetch({ type: 'GET', url: url, dataType: 'json' }); }
+        getJSON: function (url) { return this.fetch({ type: 'GET', url: url, dataType: 'json' }); },
+        getImageUrl: function (itemId, options) {
+            return this.getUrl('Items/' + itemId + '/Images/' + options.type, { tag: options.tag });
+        }
     };
 
     window.Dashboard = {
