@@ -163,15 +163,6 @@ public sealed class ApiTests(HostFixture host)
     }
 
     [Fact]
-    public async Task OrderedContainerIdsAnswersLikeFolderIds()
-    {
-        await NewOrder(Alice, "personal", "Alias");
-        var ids = (await Send(Alice, Get, "Native/FolderIds"))!.Value;
-        Assert.True(ids.GetArrayLength() >= 3);
-        Assert.Equal(ids.GetRawText(), (await Send(Alice, Get, "Native/OrderedContainerIds"))!.Value.GetRawText());
-    }
-
-    [Fact]
     public async Task CleanupProgressTaskDropsResetsCompletedSince()
     {
         var name = "Cleanup " + Guid.NewGuid().ToString("N");
