@@ -5,7 +5,9 @@
 // Start: dotnet run --project stubs/JellyfinHost -- --data <folder> --urls http://127.0.0.1:8096
 using System.Reflection;
 using JellyfinHost;
+using JellyfinHost.Providers;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.Extensions.Http;
 using MediaBrowser.Common.Configuration;
 using MediaBrowser.Common.Plugins;
 using MediaBrowser.Controller;
@@ -67,6 +69,9 @@ services.AddAuthentication(JellyfinHost.AuthenticationHandler.Scheme)
 services.AddSingleton<ILocalizationManager>(localization);
 services.AddSingleton<IXmlSerializer>(xml);
 services.AddHttpClient();
+// TMDB and fanart.tv requests go to the replacement (Providers/), by default this host itself.
+var providersUrl = new Uri(builder.Configuration["providers-url"] ?? (builder.Configuration["urls"] ?? "http://127.0.0.1:5000").Split(';')[0]);
+services.ConfigureAll<HttpClientFactoryOptions>(o => o.HttpMessageHandlerBuilderActions.Add(b => b.AdditionalHandlers.Add(new ProviderRedirectHandler(providersUrl))));
 foreach (var plugin in plugins)
 {
     services.AddSingleton(plugin.GetType(), plugin).AddSingleton(plugin);
@@ -106,6 +111,7 @@ app.UseStaticFiles(new StaticFileOptions { FileProvider = new Microsoft.Extensio
 app.MapControllers();
 app.MapHostRoutes(plugins);
 app.MapItemsRoutes();
+app.MapProviderReplacement(dataDir);
 
 app.Lifetime.ApplicationStarted.Register(() =>
 {
