@@ -14,13 +14,14 @@ public sealed class UserRulesTests(HostFixture host)
     public const string Bob = "a0000000000000000000000000000003";
 
     // Rules stay off, so other tests' item lists are not rewritten; the label tells documents apart.
+    // The category covers every item and takes its titles from the fallback list.
     public static async Task<JsonNode> SaveRules(HttpClient client, string label, params string[] title)
     {
         var document = new JsonObject
         {
             ["Enabled"] = false,
             ["FallbackFieldActions"] = new JsonObject { ["title"] = new JsonArray([.. title.Select(t => JsonValue.Create(t))]) },
-            ["Categories"] = new JsonArray(new JsonObject { ["Label"] = label })
+            ["Categories"] = new JsonArray(new JsonObject { ["Label"] = label, ["FieldActionLists"] = new JsonObject { ["title"] = new JsonArray("Fallback") } })
         };
         using var response = await client.PostAsJsonAsync("Multilang/UserRules/self", document);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
