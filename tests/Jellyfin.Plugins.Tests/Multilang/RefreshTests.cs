@@ -47,6 +47,11 @@ public sealed class RefreshTests(HostFixture host)
         var scan = JsonNode.Parse(await admin.GetStringAsync("Multilang/RefreshDiagnostics"))!["Scan"]!;
         Assert.True(scan["Success"]!.GetValue<bool>());
         Assert.Equal("Missing", scan["Mode"]!.GetValue<string>());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PostAsync("ScheduledTasks/Running/MultilangRefreshFull", null)).StatusCode);
+        scan = JsonNode.Parse(await admin.GetStringAsync("Multilang/RefreshDiagnostics"))!["Scan"]!;
+        Assert.True(scan["Success"]!.GetValue<bool>());
+        Assert.Equal("Full", scan["Mode"]!.GetValue<string>());
     }
 
     [Fact]
