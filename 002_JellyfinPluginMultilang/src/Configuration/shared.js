@@ -69,5 +69,5 @@
 
     const list = text => String(text || '').split(',').map(s => s.trim()).filter(Boolean);
 
-    window.MultilangShared = { token, url, api, download, esc, say, table, list };
+    window.MultilangShared = { api, download, esc, say, table, list };
 })();
