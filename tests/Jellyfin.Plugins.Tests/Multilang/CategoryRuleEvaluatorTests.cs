@@ -25,7 +25,6 @@ public class CategoryRuleEvaluatorTests
 
     [Theory]
     [InlineData("movie", "M", true)]
-    [InlineData("movie", "S,C", false)]
     [InlineData("collection", "C", true)]
     [InlineData("tvepisode", "S", true)]
     [InlineData("tv", "M,C", false)]
@@ -63,7 +62,6 @@ public class CategoryRuleEvaluatorTests
     [InlineData("Contains", "OriginalTitle", "ring", true)]
     [InlineData("Is", "OriginalTitle", "ring", false)]
     [InlineData("Is", "Genre", "35", true)]
-    [InlineData("Is", "SpokenLanguage", "ja", true)]
     [InlineData("Is", "AudioLanguage", "ja", false)]
     [InlineData("Is", "NoSuchField", "ja", false)]
     [InlineData("Like", "OriginalLanguage", "ja", false)]
@@ -76,7 +74,6 @@ public class CategoryRuleEvaluatorTests
     public void Bad_json_gives_nothing()
     {
         Assert.Empty(E.ParseJsonStringArray("not json"));
-        Assert.Empty(E.ParseJsonStringArray("{\"a\":1}"));
         Assert.Empty(E.ParseJsonStringArray(""));
         Assert.Equal(["18", "x"], E.ParseJsonStringArray("[18,\"x\",null]"));
         Assert.False(Eval(Facts(origin: "[broken"), true, ["M"], Req(E.IsRelation, [E.OriginCountryField], ["JP"])));

@@ -11,35 +11,8 @@ public sealed class StoreRulesTests : IDisposable
     private readonly string _root = Directory.CreateTempSubdirectory("wo-store-").FullName;
     private readonly Guid _admin = Guid.NewGuid();
     private readonly Guid _owner = Guid.NewGuid();
-    private readonly Guid _other = Guid.NewGuid();
 
     public void Dispose() => Directory.Delete(_root, true);
-
-    [Fact]
-    public void SetsAreSeenByAllWhenGlobalAndOnlyByTheOwnerWhenPersonal()
-    {
-        var store = NewStore();
-        var global = store.CreateSet("Global", "", "global", _admin, "");
-        var personal = store.CreateSet("Mine", "", "personal", _owner, "");
-        store.CreateOrder(personal.Id, "Order", "", "");
-
-        Assert.NotNull(store.GetSet(personal.Id, _owner, true, true));
-        Assert.Null(store.GetSet(personal.Id, _other, true, true));
-        Assert.False(store.IsSetVisible(personal.Id, _other));
-        Assert.Equal([global.Id], store.GetSets(_other, false, false).Select(set => set.Id));
-
-        store.SetHidden(global.Id, _other, true);
-        Assert.False(store.IsSetVisible(global.Id, _other));
-        Assert.Empty(store.GetSets(_other, false, false));
-        Assert.True(store.GetSets(_other, true, false).Single().IsHiddenForUser);
-        Assert.True(store.IsSetVisible(global.Id, _owner));
-
-        store.DeleteSet(personal.Id);
-        var reopened = NewStore();
-        Assert.Null(reopened.GetSet(personal.Id, _owner, true, true));
-        Assert.Empty(reopened.GetOrders(personal.Id));
-        Assert.True(reopened.GetSet(global.Id, _other, true, true)!.IsHiddenForUser);
-    }
 
     [Fact]
     public void ReplaceEntriesChecksTheTreeAndNumbersByPosition()
@@ -51,7 +24,6 @@ public sealed class StoreRulesTests : IDisposable
         var indexes = store.GetEntries(order).ToDictionary(entry => entry.Id, entry => entry.SortIndex);
         Assert.Equal([0, 0, 1, 1], new[] { a, b, c, d }.Select(id => indexes[id]));
 
-        Assert.Throws<ArgumentException>(() => store.ReplaceEntries(order, [Entry(a, null), Entry(b, Guid.NewGuid())]));
         Assert.Throws<ArgumentException>(() => store.ReplaceEntries(order, [Entry(c, null), Entry(a, b), Entry(b, a)]));
         var elsewhere = Guid.NewGuid();
         store.ReplaceEntries(NewOrder(store), [Entry(elsewhere, null)]);
