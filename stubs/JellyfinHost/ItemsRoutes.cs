@@ -2,13 +2,11 @@
 // the routes the Multilang items proxy forwards to, answered from the stand-in library as JSON
 // items with the BaseItemDto fields the plug-ins read. A folder's children come through
 // Folder.GetItems / GetChildren as in the server, so plug-in folders list in their own order.
-using Jellyfin.Data;
 using Jellyfin.Data.Enums;
 using Jellyfin.Database.Implementations.Entities;
 using Jellyfin.Database.Implementations.Enums;
 using MediaBrowser.Common.Extensions;
 using MediaBrowser.Controller.Entities;
-using MediaBrowser.Controller.Entities.TV;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Model.Entities;
 using MediaBrowser.Model.Querying;
@@ -30,7 +28,7 @@ public static class ItemsRoutes
             library.GetItemById(itemId)?.GetImageInfo(type, 0) is { } image && File.Exists(image.Path) ? Results.File(image.Path) : Results.NotFound());
     }
 
-    /// <summary>The caller, or the user named in the route when the caller is that user or an administrator.</summary>
+    /// <summary>The caller, when the route names no other user (the plug-ins ask only for their caller).</summary>
     private static async Task<(User? User, IResult? Error)> ResolveUser(HttpContext context, Guid? userId)
     {
         var caller = await HostRoutes.GetUser(context);
@@ -39,18 +37,7 @@ public static class ItemsRoutes
             return (null, Results.Unauthorized());
         }
 
-        if (userId is not Guid id || id == Guid.Empty || id == caller.Id)
-        {
-            return (caller, null);
-        }
-
-        if (!caller.HasPermission(PermissionKind.IsAdministrator))
-        {
-            return (null, Results.StatusCode(StatusCodes.Status403Forbidden));
-        }
-
-        var user = context.RequestServices.GetRequiredService<IUserManager>().GetUserById(id);
-        return user is null ? (null, Results.NotFound()) : (user, null);
+        return userId is not Guid id || id == Guid.Empty || id == caller.Id ? (caller, null) : (null, Results.StatusCode(StatusCodes.Status403Forbidden));
     }
 
     private static async Task<IResult> Items(HttpContext context, Guid? userId)
@@ -74,30 +61,15 @@ public static class ItemsRoutes
         {
             ParentId = parentId,
             Recursive = bool.TryParse(q["Recursive"], out var recursive) && recursive,
-            ItemIds = List(q["Ids"]).Select(Guid.Parse).ToArray(),
             IncludeItemTypes = List(q["IncludeItemTypes"]).Select(Enum.Parse<BaseItemKind>).ToArray(),
-            ExcludeItemTypes = List(q["ExcludeItemTypes"]).Select(Enum.Parse<BaseItemKind>).ToArray(),
             StartIndex = int.TryParse(q["StartIndex"], out var start) ? start : null,
             Limit = int.TryParse(q["Limit"], out var limit) ? limit : null,
-            NameStartsWith = q["NameStartsWith"].FirstOrDefault(),
-            SearchTerm = q["SearchTerm"].FirstOrDefault(),
             OrderBy = List(q["SortBy"]).Select(by => (Enum.Parse<ItemSortBy>(by, true),
                 string.Equals(q["SortOrder"], "Descending", StringComparison.OrdinalIgnoreCase) ? SortOrder.Descending : SortOrder.Ascending)).ToArray()
         };
 
-        // As the server: the user's root lists its views directly, every other folder through GetItems.
-        QueryResult<BaseItem> result;
-        if (query.Recursive || query.ItemIds.Length > 0 || folder is not UserRootFolder)
-        {
-            result = folder.GetItems(query);
-        }
-        else
-        {
-            var views = UserViews(library, user);
-            result = new QueryResult<BaseItem>(query.StartIndex, views.Count, views.Skip(query.StartIndex ?? 0).Take(query.Limit ?? int.MaxValue).ToArray());
-        }
-
-        return Page(context, result.Items, result.TotalRecordCount, query.StartIndex ?? 0, user);
+        var result = folder.GetItems(query);
+        return Page(result.Items, result.TotalRecordCount, query.StartIndex ?? 0);
     }
 
     private static async Task<IResult> Item(HttpContext context, Guid? userId, Guid itemId)
@@ -109,7 +81,7 @@ public static class ItemsRoutes
         }
 
         var item = context.RequestServices.GetRequiredService<ILibraryManager>().GetItemById(itemId);
-        return item is not null && item.IsVisibleStandalone(user) ? Results.Ok(Dto(context, item, user)) : Results.NotFound();
+        return item is not null && item.IsVisibleStandalone(user) ? Results.Ok(Dto(item)) : Results.NotFound();
     }
 
     private static async Task<IResult> Views(HttpContext context, Guid? userId)
@@ -121,23 +93,21 @@ public static class ItemsRoutes
         }
 
         var views = UserViews(context.RequestServices.GetRequiredService<LibraryManager>(), user);
-        return Page(context, views, views.Count, 0, user);
+        return Page(views, views.Count, 0);
     }
 
     /// <summary>The user root's children (library folders and plug-in folders), leaving out deleted plug-in folders.</summary>
     private static List<BaseItem> UserViews(LibraryManager library, User user)
         => library.GetUserRootFolder().GetChildren(user, true).Where(i => library.GetItemById(i.Id) is not null).ToList();
 
-    private static IResult Page(HttpContext context, IEnumerable<BaseItem> items, int total, int start, User user)
-        => Results.Ok(new { Items = items.Select(i => Dto(context, i, user)).ToArray(), TotalRecordCount = total, StartIndex = start });
+    private static IResult Page(IEnumerable<BaseItem> items, int total, int start)
+        => Results.Ok(new { Items = items.Select(Dto).ToArray(), TotalRecordCount = total, StartIndex = start });
 
     private static string[] List(StringValues value)
         => value.ToString().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
-    private static object Dto(HttpContext context, BaseItem item, User user)
+    private static object Dto(BaseItem item)
     {
-        var data = context.RequestServices.GetRequiredService<IUserDataManager>().GetUserData(user, item)!;
-        var series = item as IHasSeries;
         return new
         {
             item.Id,
@@ -146,7 +116,6 @@ public static class ItemsRoutes
             item.OriginalTitle,
             Type = item.GetBaseItemKind(),
             item.IsFolder,
-            ParentId = item.DisplayParentId == Guid.Empty ? (Guid?)null : item.DisplayParentId,
             (item as IHasCollectionType)?.CollectionType,
             item.ProductionYear,
             item.PremiereDate,
@@ -156,15 +125,10 @@ public static class ItemsRoutes
             item.Overview,
             Taglines = item.Tagline is null ? Array.Empty<string>() : [item.Tagline],
             item.Genres,
-            item.ProviderIds,
             ImageTags = item.ImageInfos.Where(i => i.Type != ImageType.Backdrop).DistinctBy(i => i.Type).ToDictionary(i => i.Type.ToString(), Tag),
             BackdropImageTags = item.ImageInfos.Where(i => i.Type == ImageType.Backdrop).Select(Tag).ToArray(),
-            SeriesId = series?.SeriesId,
-            series?.SeriesName,
-            SeasonId = (item as Episode)?.SeasonId,
-            SeasonName = (item as Episode)?.SeasonName,
-            item.MediaType,
-            UserData = new { data.Key, ItemId = item.Id, data.Played, data.PlayCount, data.PlaybackPositionTicks, data.IsFavorite }
+            (item as IHasSeries)?.SeriesName,
+            item.MediaType
         };
     }
 

@@ -138,7 +138,7 @@ public sealed class LibraryManager : ILibraryManager, IItemRepository
 
     public void RegisterItem(BaseItem item) => _items[item.Id] = item;
 
-    public void CreateItem(BaseItem item, BaseItem? parent) => CreateItems([item], parent, CancellationToken.None);
+    public void CreateItem(BaseItem item, BaseItem? parent) => throw new NotImplementedException();
 
     public void CreateItems(IReadOnlyList<BaseItem> items, BaseItem? parent, CancellationToken cancellationToken)
     {
@@ -180,8 +180,7 @@ public sealed class LibraryManager : ILibraryManager, IItemRepository
     public LibraryOptions GetLibraryOptions(BaseItem item)
         => GetCollectionFolders(item).OfType<CollectionFolder>().FirstOrDefault()?.GetLibraryOptions() ?? new LibraryOptions();
 
-    public BaseItem? FindByPath(string path, bool? isFolder)
-        => _items.Values.FirstOrDefault(i => i.Path == path && (isFolder is null || i.IsFolder == isFolder));
+    public BaseItem? FindByPath(string path, bool? isFolder) => throw new NotImplementedException();
 
     public IReadOnlyList<BaseItem> GetItemList(InternalItemsQuery query) => Page(Query(query), query).ToArray();
 
@@ -191,24 +190,14 @@ public sealed class LibraryManager : ILibraryManager, IItemRepository
         return new QueryResult<BaseItem>(query.StartIndex, all.Length, Page(all, query).ToArray());
     }
 
-    public IEnumerable<BaseItem> Sort(IEnumerable<BaseItem> items, User? user, IEnumerable<ItemSortBy> sortBy, SortOrder sortOrder)
-        => Sort(items, user, sortBy.Select(by => (by, sortOrder)));
+    public IEnumerable<BaseItem> Sort(IEnumerable<BaseItem> items, User? user, IEnumerable<ItemSortBy> sortBy, SortOrder sortOrder) => throw new NotImplementedException();
 
     public IEnumerable<BaseItem> Sort(IEnumerable<BaseItem> items, User? user, IEnumerable<(ItemSortBy, SortOrder)> orderBy)
     {
         IOrderedEnumerable<BaseItem>? sorted = null;
         foreach (var (by, order) in orderBy)
         {
-            Func<BaseItem, IComparable?> key = by switch
-            {
-                ItemSortBy.SortName => i => i.SortName,
-                ItemSortBy.Name => i => i.Name,
-                ItemSortBy.ProductionYear => i => i.ProductionYear,
-                ItemSortBy.PremiereDate => i => i.PremiereDate ?? (i.ProductionYear is int year ? new DateTime(year, 1, 1) : DateTime.MinValue),
-                ItemSortBy.DateCreated => i => i.DateCreated,
-                ItemSortBy.ParentIndexNumber => i => i.ParentIndexNumber,
-                _ => i => 0
-            };
+            Func<BaseItem, IComparable?> key = by == ItemSortBy.SortName ? i => i.SortName : i => 0;
             var descending = order == SortOrder.Descending;
             sorted = sorted is null
                 ? descending ? items.OrderByDescending(key) : items.OrderBy(key)
@@ -225,11 +214,6 @@ public sealed class LibraryManager : ILibraryManager, IItemRepository
     private IEnumerable<BaseItem> Query(InternalItemsQuery q)
     {
         IEnumerable<BaseItem> items = _items.Values;
-        if (q.ItemIds.Length > 0)
-        {
-            items = items.Where(i => q.ItemIds.Contains(i.Id));
-        }
-
         if (q.ParentId != Guid.Empty)
         {
             // As the server: below a library folder means below its physical folders.
@@ -237,14 +221,10 @@ public sealed class LibraryManager : ILibraryManager, IItemRepository
             items = items.Where(i => q.Recursive ? i.GetParents().Any(p => ancestors.Contains(p.Id)) : i.ParentId == q.ParentId);
             items = q.User is null ? items : items.Where(i => i.IsVisible(q.User));
         }
-        else if (q.ItemIds.Length == 0)
+        else
         {
             items = items.Where(i => i != RootFolder && i.ParentId != RootFolder.Id
                 && (q.User is null || (i.IsVisible(q.User) && GetCollectionFolders(i).Any(f => f.IsVisible(q.User)))));
-        }
-        else if (q.User is not null)
-        {
-            items = items.Where(i => i.IsVisible(q.User));
         }
 
         if (q.IncludeItemTypes.Length > 0)
@@ -252,34 +232,14 @@ public sealed class LibraryManager : ILibraryManager, IItemRepository
             items = items.Where(i => q.IncludeItemTypes.Contains(i.GetBaseItemKind()));
         }
 
-        if (q.ExcludeItemTypes.Length > 0)
-        {
-            items = items.Where(i => !q.ExcludeItemTypes.Contains(i.GetBaseItemKind()));
-        }
-
         if (q.HasAnyProviderId is { Count: > 0 } ids)
         {
             items = items.Where(i => ids.Any(p => i.ProviderIds.GetValueOrDefault(p.Key) == p.Value));
         }
 
-        if (q.SeriesPresentationUniqueKey is { } series)
-        {
-            items = items.Where(i => (i as IHasSeries)?.SeriesPresentationUniqueKey == series);
-        }
-
         if (!string.IsNullOrEmpty(q.SearchTerm))
         {
             items = items.Where(i => i.Name?.Contains(q.SearchTerm, StringComparison.OrdinalIgnoreCase) == true);
-        }
-
-        if (!string.IsNullOrEmpty(q.NameStartsWith))
-        {
-            items = items.Where(i => i.SortName.StartsWith(q.NameStartsWith, StringComparison.OrdinalIgnoreCase));
-        }
-
-        if (q.IsFolder is bool isFolder)
-        {
-            items = items.Where(i => i.IsFolder == isFolder);
         }
 
         return Sort(items, q.User, q.OrderBy);

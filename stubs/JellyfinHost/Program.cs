@@ -44,7 +44,7 @@ foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "
 }
 
 var config = new ServerConfigurationManager(paths);
-var serverHost = new ServerHost(config);
+var serverHost = new ServerHost();
 var library = new LibraryManager(config);
 var users = new UserManager(dataDir);
 var userData = new UserDataManager();

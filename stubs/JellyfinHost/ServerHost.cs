@@ -17,13 +17,9 @@ namespace JellyfinHost;
 
 public sealed class ServerHost : IServerApplicationHost
 {
-    private readonly ServerConfigurationManager _config;
+    public string GetLocalApiUrl(string hostname, string? scheme = null, int? port = null) => $"{scheme}://{hostname}:{port}";
 
-    public ServerHost(ServerConfigurationManager config) => _config = config;
-
-    public int HttpPort => _config.Network.InternalHttpPort;
-    public string GetLocalApiUrl(string hostname, string? scheme = null, int? port = null) => $"{scheme ?? "http"}://{hostname}:{port ?? HttpPort}";
-
+    public int HttpPort => throw new NotImplementedException();
     public bool CoreStartupHasCompleted => throw new NotImplementedException();
     public int HttpsPort => throw new NotImplementedException();
     public bool ListenWithHttps => throw new NotImplementedException();
@@ -61,8 +57,8 @@ public sealed class ServerConfigurationManager : IServerConfigurationManager
     public IServerApplicationPaths ApplicationPaths { get; }
     public ServerConfiguration Configuration { get; } = new();
     public NetworkConfiguration Network { get; } = new();
-    public IApplicationPaths CommonApplicationPaths => ApplicationPaths;
-    public BaseApplicationConfiguration CommonConfiguration => Configuration;
+    public IApplicationPaths CommonApplicationPaths => throw new NotImplementedException();
+    public BaseApplicationConfiguration CommonConfiguration => throw new NotImplementedException();
     public object GetConfiguration(string key) => key == "network" ? Network : throw new NotImplementedException();
 
     public event EventHandler<ConfigurationUpdateEventArgs>? NamedConfigurationUpdating;

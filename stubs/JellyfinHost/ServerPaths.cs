@@ -15,7 +15,7 @@ public sealed class ServerPaths : IServerApplicationPaths
     public string PluginConfigurationsPath => Path.Combine(PluginsPath, "configurations");
     public string CachePath => Path.Combine(ProgramDataPath, "cache");
     public string RootFolderPath => Path.Combine(ProgramDataPath, "root");
-    public string TempDirectory => Path.Combine(CachePath, "temp");
+    public string TempDirectory => throw new NotImplementedException();
     public string DefaultUserViewsPath => throw new NotImplementedException();
     public string PeoplePath => throw new NotImplementedException();
     public string GenrePath => throw new NotImplementedException();

@@ -41,7 +41,7 @@ public sealed class UserManager : IUserManager
 
     public User? GetUserByToken(string token) => _tokens.GetValueOrDefault(token);
     public User? GetUserById(Guid id) => _users.GetValueOrDefault(id);
-    public IEnumerable<User> GetUsers() => _users.Values;
+    public IEnumerable<User> GetUsers() => throw new NotImplementedException();
     public IEnumerable<Guid> GetUsersIds() => _users.Keys;
 
     public UserDto GetUserDto(User user, string? remoteEndPoint = null) => new()
