@@ -1,6 +1,6 @@
 // Stands in for the server's authorization context (IAuthorizationContext): reads the access token
-// where the server accepts it (Authorization: MediaBrowser Token="…", X-Emby-Authorization,
-// X-Emby-Token, X-MediaBrowser-Token, ?api_key=) and resolves it to the user holding it.
+// where the server accepts it (Authorization: MediaBrowser Token="…", X-Emby-Token,
+// X-MediaBrowser-Token, ?api_key=) and resolves it to the user holding it.
 using System.Text.RegularExpressions;
 using MediaBrowser.Controller.Net;
 using Microsoft.AspNetCore.Http;
@@ -17,13 +17,7 @@ public sealed partial class AuthorizationContext : IAuthorizationContext
 
     public Task<AuthorizationInfo> GetAuthorizationInfo(HttpRequest request)
     {
-        var header = request.Headers.Authorization.ToString();
-        if (header.Length == 0)
-        {
-            header = request.Headers["X-Emby-Authorization"].ToString();
-        }
-
-        var values = Pairs().Matches(header).ToDictionary(m => m.Groups[1].Value, m => Uri.UnescapeDataString(m.Groups[2].Value), StringComparer.OrdinalIgnoreCase);
+        var values = Pairs().Matches(request.Headers.Authorization.ToString()).ToDictionary(m => m.Groups[1].Value, m => Uri.UnescapeDataString(m.Groups[2].Value), StringComparer.OrdinalIgnoreCase);
         var token = new[] { values.GetValueOrDefault("Token"), request.Headers["X-Emby-Token"].ToString(), request.Headers["X-MediaBrowser-Token"].ToString(), request.Query["api_key"].ToString() }
             .FirstOrDefault(t => !string.IsNullOrEmpty(t));
         var user = token is null ? null : _users.GetUserByToken(token);
@@ -32,10 +26,7 @@ public sealed partial class AuthorizationContext : IAuthorizationContext
             Token = token,
             User = user,
             IsAuthenticated = user is not null,
-            DeviceId = values.GetValueOrDefault("DeviceId"),
-            Device = values.GetValueOrDefault("Device"),
-            Client = values.GetValueOrDefault("Client"),
-            Version = values.GetValueOrDefault("Version")
+            DeviceId = values.GetValueOrDefault("DeviceId")
         });
     }
 

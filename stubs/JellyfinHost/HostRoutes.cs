@@ -1,6 +1,6 @@
 // Stands in for the server's own API routes that the plug-ins and their jobs reach: plug-in pages,
-// scheduled task runs, plug-in uninstall, the signed-in user and a user's policy, played state and
-// playback stop reports. Also the server's JSON defaults (JsonDefaults: PascalCase, no naming policy).
+// scheduled task runs, plug-in uninstall, a user's policy, played state and playback stop reports.
+// Also the server's JSON defaults (JsonDefaults: PascalCase, no naming policy).
 using System.Text.Json;
 using Jellyfin.Data;
 using Jellyfin.Database.Implementations.Entities;
@@ -93,9 +93,6 @@ public static class HostRoutes
             plugin.OnUninstalling();
             return Results.NoContent();
         });
-
-        app.MapGet("/Users/Me", async (HttpContext context) =>
-            await GetUser(context) is { } user ? Results.Ok(context.RequestServices.GetRequiredService<IUserManager>().GetUserDto(user)) : Results.Unauthorized());
 
         app.MapPost("/Users/{userId:guid}/Policy", async (Guid userId, UserPolicy policy, HttpContext context) =>
         {

@@ -11,15 +11,12 @@ using Microsoft.Extensions.Http;
 using MediaBrowser.Common.Configuration;
 using MediaBrowser.Common.Plugins;
 using MediaBrowser.Controller;
-using MediaBrowser.Controller.Configuration;
 using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Controller.Net;
-using MediaBrowser.Controller.Persistence;
 using MediaBrowser.Controller.Plugins;
 using MediaBrowser.Controller.Session;
 using MediaBrowser.Model.Globalization;
-using MediaBrowser.Model.Serialization;
 using MediaBrowser.Model.Tasks;
 
 string[] pluginAssemblyNames = ["Jellyfin.Plugin.WatchOrders", "Jellyfin.Plugin.Multilang"];
@@ -56,10 +53,10 @@ var plugins = pluginTypes.Where(t => typeof(IPlugin).IsAssignableFrom(t))
     .Select(t => (IPlugin)Activator.CreateInstance(t, paths, xml)!).ToArray();
 
 var services = builder.Services;
-services.AddSingleton<IServerApplicationPaths>(paths).AddSingleton<IApplicationPaths>(paths);
-services.AddSingleton(config).AddSingleton<IServerConfigurationManager>(config).AddSingleton<MediaBrowser.Common.Configuration.IConfigurationManager>(config);
+services.AddSingleton<IApplicationPaths>(paths);
+services.AddSingleton<MediaBrowser.Common.Configuration.IConfigurationManager>(config);
 services.AddSingleton<IServerApplicationHost>(serverHost);
-services.AddSingleton(library).AddSingleton<ILibraryManager>(library).AddSingleton<IItemRepository>(library);
+services.AddSingleton(library).AddSingleton<ILibraryManager>(library);
 services.AddSingleton(users).AddSingleton<IUserManager>(users);
 services.AddSingleton(userData).AddSingleton<IUserDataManager>(userData);
 services.AddSingleton<SessionManager>().AddSingleton<ISessionManager>(sp => sp.GetRequiredService<SessionManager>());
@@ -67,14 +64,13 @@ services.AddSingleton<IAuthorizationContext, AuthorizationContext>();
 services.AddAuthentication(JellyfinHost.AuthenticationHandler.Scheme)
     .AddScheme<AuthenticationSchemeOptions, JellyfinHost.AuthenticationHandler>(JellyfinHost.AuthenticationHandler.Scheme, null);
 services.AddSingleton<ILocalizationManager>(localization);
-services.AddSingleton<IXmlSerializer>(xml);
 services.AddHttpClient();
 // TMDB and fanart.tv requests go to the replacement (Providers/), by default this host itself.
 var providersUrl = new Uri(builder.Configuration["providers-url"] ?? (builder.Configuration["urls"] ?? "http://127.0.0.1:5000").Split(';')[0]);
 services.ConfigureAll<HttpClientFactoryOptions>(o => o.HttpMessageHandlerBuilderActions.Add(b => b.AdditionalHandlers.Add(new ProviderRedirectHandler(providersUrl))));
 foreach (var plugin in plugins)
 {
-    services.AddSingleton(plugin.GetType(), plugin).AddSingleton(plugin);
+    services.AddSingleton(plugin.GetType(), plugin);
 }
 
 foreach (var registrator in pluginTypes.Where(t => typeof(IPluginServiceRegistrator).IsAssignableFrom(t)))

@@ -34,14 +34,7 @@ public sealed class SessionManager : ISessionManager
     public void ReportPlaybackStopped(User user, BaseItem item, long? positionTicks)
     {
         var data = _userData.GetUserData(user, item);
-        var played = positionTicks is null || _userData.UpdatePlayState(item, data, positionTicks);
-        if (positionTicks is null)
-        {
-            data.Played = true;
-            data.PlayCount++;
-            data.LastPlayedDate = DateTime.UtcNow;
-        }
-
+        var played = _userData.UpdatePlayState(item, data, positionTicks ?? item.RunTimeTicks);
         _userData.SaveUserData(user, item, data, UserDataSaveReason.PlaybackFinished, CancellationToken.None);
         PlaybackStopped?.Invoke(this, new PlaybackStopEventArgs { Users = [user], Item = item, PlaybackPositionTicks = positionTicks, PlayedToCompletion = played });
     }

@@ -9,18 +9,14 @@
     var server = credentials.Servers[0] || {};
     if (token) {
         // Signed in before any other script runs, as the web client is once its login is done.
-        var request = new XMLHttpRequest();
-        request.open('GET', origin + '/Users/Me', false);
-        request.setRequestHeader('X-Emby-Token', token);
-        request.send();
-        server = { AccessToken: token, UserId: JSON.parse(request.responseText).Id, ManualAddress: origin };
+        server = { AccessToken: token, ManualAddress: origin };
         localStorage.setItem('jellyfin_credentials', JSON.stringify({ Servers: [server] }));
     }
 
     function headers(extra) {
         var h = Object.assign({}, extra);
         if (server.AccessToken) {
-            h.Authorization = 'MediaBrowser Client="Jellyfin Web", Device="Host", DeviceId="host", Version="10.11.11", Token="' + server.AccessToken + '"';
+            h.Authorization = 'MediaBrowser Token="' + server.AccessToken + '"';
         }
         return h;
     }
@@ -28,13 +24,12 @@
     window.ApiClient = {
         serverAddress: function () { return origin; },
         accessToken: function () { return server.AccessToken; },
-        getCurrentUserId: function () { return server.UserId; },
         getUrl: function (name, params) {
             var url = origin + '/' + String(name).replace(/^\//, '');
             var query = params ? new URLSearchParams(params).toString() : '';
             return query ? url + (url.indexOf('?') < 0 ? '?' : '&') + query : url;
         },
-        fetch: function (request) {
+        ajax: function (request) {
             return fetch(request.url, {
                 method: request.type || 'GET',
                 headers: headers(request.contentType ? { 'Content-Type': request.contentType } : {}),
@@ -46,18 +41,16 @@
                 return request.dataType === 'json' ? response.json() : response;
             });
         },
-        ajax: function (request) { return this.fetch(request); },
-        getJSON: function (url) { return this.fetch({ type: 'GET', url: url, dataType: 'json' }); },
+        getJSON: function (url) { return this.ajax({ type: 'GET', url: url, dataType: 'json' }); },
         getImageUrl: function (itemId, options) {
             return this.getUrl('Items/' + itemId + '/Images/' + options.type, { tag: options.tag });
         }
     };
 
     window.Dashboard = {
-        showLoadingMsg: function () { document.body.classList.add('loading'); },
-        hideLoadingMsg: function () { document.body.classList.remove('loading'); },
-        alert: function (options) { window.alert(typeof options === 'string' ? options : options.message); },
-        navigate: function (url) { window.location.hash = '#/' + String(url).replace(/^#?\/?/, ''); }
+        showLoadingMsg: function () { },
+        hideLoadingMsg: function () { },
+        alert: function (options) { window.alert(typeof options === 'string' ? options : options.message); }
     };
 
     function mountPage() {
@@ -76,9 +69,9 @@
                     script.textContent = old.textContent;
                     old.replaceWith(script);
                 });
-                var page = container.querySelector('[data-role="page"]') || container.firstElementChild;
+                var page = container.querySelector('[data-role="page"]');
                 ['pageshow', 'viewshow'].forEach(function (name) {
-                    page.dispatchEvent(new CustomEvent(name, { bubbles: true, detail: { params: { name: match[1] } } }));
+                    page.dispatchEvent(new CustomEvent(name, { bubbles: true }));
                 });
             });
     }
