@@ -69,7 +69,7 @@ public sealed class ItemsProxyTests(HostFixture host)
     }
 
     [Fact]
-    public async Task CacheStoresReplaysPrecachesAndIsClearedByUserDataAndClearCache()
+    public async Task CacheStoresReplaysPrecachesAndIsClearedByUserDataLibraryAndClearCache()
     {
         using var admin = await PrepareAsync("admin-token", new { Enabled = true });
         using var alice = host.Client("alice-token");
@@ -100,6 +100,18 @@ public sealed class ItemsProxyTests(HostFixture host)
             Assert.Equal(HttpStatusCode.Unauthorized, (await denied).StatusCode);
         }
 
+        // A library change (Watch Orders mirroring a new set into the library) clears every entry.
+        Assert.NotEmpty(await Cached());
+        var set = new { name = "Cache " + Guid.NewGuid(), description = "", artworkSource = "", visibility = "personal" };
+        (await admin.PostAsJsonAsync("WatchOrders/Sets", set)).EnsureSuccessStatusCode();
+        for (var i = 0; i < 50 && (await Cached()).Length > 0; i++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.Empty(await Cached());
+
+        (await admin.GetAsync(url)).EnsureSuccessStatusCode();
         Assert.NotEmpty(await Cached());
         (await admin.PostAsync("Multilang/ClearCache", null)).EnsureSuccessStatusCode();
         Assert.Empty(await Cached());
