@@ -94,14 +94,28 @@ public sealed class ItemsProxyTests(HostFixture host)
         (await admin.PostAsync($"Users/{Admin}/PlayedItems/{FightClub}", null)).EnsureSuccessStatusCode();
         Assert.DoesNotContain(await Cached(), u => u.Contains(Admin));
 
-        (await admin.GetAsync(url)).EnsureSuccessStatusCode();
         foreach (var denied in new[] { alice.GetAsync("Multilang/CacheEntries"), alice.GetAsync("Multilang/ItemsProxyRequests"), alice.PostAsync("Multilang/ClearCache", null) })
         {
             Assert.Equal(HttpStatusCode.Unauthorized, (await denied).StatusCode);
         }
 
-        // A library change (Watch Orders mirroring a new set into the library) clears every entry.
-        Assert.NotEmpty(await Cached());
+        // ClearCache and a library change (Watch Orders mirroring a new set) each clear every entry;
+        // the request is repeated while other tests' library syncs clear the cache meanwhile.
+        async Task Refill()
+        {
+            for (var i = 0; i < 50 && (await Cached()).Length == 0; i++)
+            {
+                (await admin.GetAsync(url)).EnsureSuccessStatusCode();
+            }
+
+            Assert.NotEmpty(await Cached());
+        }
+
+        await Refill();
+        (await admin.PostAsync("Multilang/ClearCache", null)).EnsureSuccessStatusCode();
+        Assert.Empty(await Cached());
+
+        await Refill();
         var set = new { name = "Cache " + Guid.NewGuid(), description = "", artworkSource = "", visibility = "personal" };
         (await admin.PostAsJsonAsync("WatchOrders/Sets", set)).EnsureSuccessStatusCode();
         for (var i = 0; i < 50 && (await Cached()).Length > 0; i++)
@@ -109,11 +123,6 @@ public sealed class ItemsProxyTests(HostFixture host)
             await Task.Delay(100);
         }
 
-        Assert.Empty(await Cached());
-
-        (await admin.GetAsync(url)).EnsureSuccessStatusCode();
-        Assert.NotEmpty(await Cached());
-        (await admin.PostAsync("Multilang/ClearCache", null)).EnsureSuccessStatusCode();
         Assert.Empty(await Cached());
     }
 
