@@ -73,7 +73,7 @@ public sealed class BackupUninstallTests(HostFixture host) : IClassFixture<HostF
         Assert.False(Directory.Exists(data) || File.Exists(settings));
     }
 
-    private static async Task SaveConfig(HttpClient admin, Action<JsonNode> change)
+    internal static async Task SaveConfig(HttpClient admin, Action<JsonNode> change)
     {
         var config = (await admin.GetFromJsonAsync<JsonNode>("Multilang/AdminConfig"))!;
         change(config);

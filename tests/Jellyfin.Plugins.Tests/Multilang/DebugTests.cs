@@ -16,10 +16,11 @@ public sealed class DebugTests(HostFixture host)
     {
         using var admin = host.Client("admin-token");
         using var alice = host.Client("alice-token");
-        var config = (await admin.GetFromJsonAsync<JsonNode>("Multilang/AdminConfig"))!;
-        config["TmdbApiKey"] = "tmdb-test-key";
-        config["Languages"] = new JsonArray("en-US", "de-DE");
-        (await admin.PostAsJsonAsync("Multilang/AdminConfig", config)).EnsureSuccessStatusCode();
+        await BackupUninstallTests.SaveConfig(admin, config =>
+        {
+            config["TmdbApiKey"] = "tmdb-test-key";
+            config["Languages"] = new JsonArray("en-US", "de-DE");
+        });
         (await admin.PostAsync($"Multilang/RefreshItem/{Matrix}?includeChildren=false", null)).EnsureSuccessStatusCode();
         var label = "debug-" + Guid.NewGuid();
         await UserRulesTests.SaveRules(alice, label, "Language:de-DE");

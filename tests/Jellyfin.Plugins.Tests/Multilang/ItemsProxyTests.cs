@@ -63,7 +63,7 @@ public sealed class ItemsProxyTests(HostFixture host)
         using var admin = host.Client("admin-token");
         foreach (var (ignore, expected) in new[] { (false, 0), (true, 2) })
         {
-            await ConfigureAsync(admin, config => config["IgnoreArticlesWhenSorting"] = ignore);
+            await BackupUninstallTests.SaveConfig(admin, config => config["IgnoreArticlesWhenSorting"] = ignore);
             Assert.Equal(expected, (await ProxyAsync(alice, $"/Users/{Alice}/Items?ParentId={Movies}&SortBy=SortName&NameStartsWith=m"))["Items"]!.AsArray().Count);
         }
     }
@@ -136,7 +136,7 @@ public sealed class ItemsProxyTests(HostFixture host)
     private async Task<HttpClient> PrepareAsync(string token, object rules)
     {
         using var admin = host.Client("admin-token");
-        await ConfigureAsync(admin, config =>
+        await BackupUninstallTests.SaveConfig(admin, config =>
         {
             config["TmdbApiKey"] = "tmdb-test-key";
             config["FanartApiKey"] = "fanart-test-key";
@@ -149,12 +149,5 @@ public sealed class ItemsProxyTests(HostFixture host)
         var user = host.Client(token);
         (await user.PostAsJsonAsync("Multilang/UserRules/self", rules)).EnsureSuccessStatusCode();
         return user;
-    }
-
-    private static async Task ConfigureAsync(HttpClient admin, Action<JsonNode> change)
-    {
-        var config = JsonNode.Parse(await admin.GetStringAsync("Multilang/AdminConfig"))!;
-        change(config);
-        (await admin.PostAsJsonAsync("Multilang/AdminConfig", config)).EnsureSuccessStatusCode();
     }
 }

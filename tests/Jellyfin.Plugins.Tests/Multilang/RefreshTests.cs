@@ -71,12 +71,13 @@ public sealed class RefreshTests(HostFixture host)
     private async Task<HttpClient> ConfigureAsync()
     {
         var admin = host.Client("admin-token");
-        var config = JsonNode.Parse(await admin.GetStringAsync("Multilang/AdminConfig"))!;
-        config["TmdbApiKey"] = "tmdb-test-key";
-        config["FanartApiKey"] = "fanart-test-key";
-        config["Languages"] = new JsonArray("en-US", "de-DE");
-        config["AssetStorageMode"] = "local";
-        (await admin.PostAsJsonAsync("Multilang/AdminConfig", config)).EnsureSuccessStatusCode();
+        await BackupUninstallTests.SaveConfig(admin, config =>
+        {
+            config["TmdbApiKey"] = "tmdb-test-key";
+            config["FanartApiKey"] = "fanart-test-key";
+            config["Languages"] = new JsonArray("en-US", "de-DE");
+            config["AssetStorageMode"] = "local";
+        });
         return admin;
     }
 }
