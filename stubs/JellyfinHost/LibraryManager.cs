@@ -31,7 +31,7 @@ public sealed class LibraryManager : ILibraryManager, IItemRepository
 {
     private sealed record ItemRecord(Guid Id, string Type, string Name, Guid? ParentId, int? ProductionYear, int? IndexNumber,
         int? ParentIndexNumber, Dictionary<string, string>? ProviderIds, string? CollectionType, string? Overview, string[]? Genres,
-        long? RunTimeTicks, DateTime? PremiereDate, string? OriginalTitle, Guid[]? LinkedChildren);
+        long? RunTimeTicks, DateTime? PremiereDate, string? OriginalTitle, Guid[]? LinkedChildren, string? Image);
 
     private readonly ConcurrentDictionary<Guid, BaseItem> _items = new();
     private readonly ServerConfigurationManager _config;
@@ -100,6 +100,12 @@ public sealed class LibraryManager : ILibraryManager, IItemRepository
             item.PremiereDate = r.PremiereDate;
             item.OriginalTitle = r.OriginalTitle;
             item.DateCreated = item.DateModified = item.DateLastSaved = DateTime.UtcNow;
+            if (r.Image is not null)
+            {
+                var image = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(file))!, r.Image);
+                item.SetImage(new ItemImageInfo { Type = ImageType.Primary, Path = image, DateModified = File.GetLastWriteTimeUtc(image) }, 0);
+            }
+
             if (item is Season season && GetItemById(item.ParentId) is Series series)
             {
                 season.SeriesId = series.Id;

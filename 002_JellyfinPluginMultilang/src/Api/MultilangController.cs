@@ -161,7 +161,7 @@ public sealed class MultilangController : ControllerBase
         var cultures = _localizationManager.GetCultures()
             .Where(c => !string.IsNullOrWhiteSpace(c.Name))
             .OrderBy(c => c.DisplayName, StringComparer.OrdinalIgnoreCase)
-            .Select(c => new { tag = c.Name, label = c.DisplayName });
+            .Select(c => new { tag = c.TwoLetterISOLanguageName, label = c.DisplayName });
         return Ok(cultures);
     }
 

@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace Jellyfin.Plugins.Tests.Multilang;
@@ -28,5 +30,13 @@ public sealed class ResourcesTests(HostFixture host)
             Assert.Equal(type, response.Content.Headers.ContentType?.MediaType);
             Assert.Contains(content, await response.Content.ReadAsStringAsync());
         }
+    }
+
+    [Fact]
+    public async Task MetadataLanguagesOfferLanguageCodes()
+    {
+        using var admin = host.Client("admin-token");
+        var languages = (await admin.GetFromJsonAsync<JsonArray>("Multilang/MetadataLanguages"))!;
+        Assert.Contains(languages, language => (string?)language!["tag"] == "fr" && (string?)language["label"] == "French");
     }
 }

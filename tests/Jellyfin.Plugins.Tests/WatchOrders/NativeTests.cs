@@ -42,6 +42,27 @@ public sealed class NativeTests(HostFixture host)
     }
 
     [Fact]
+    public async Task FoldersShowTheImageOfTheItemTheyNameOrHoldElseTheIcon()
+    {
+        using var admin = host.Client("admin-token");
+        const string fightClub = "10000000000000000000000000000550";
+        string named = "Artwork " + Guid.NewGuid(), plain = "Plain " + Guid.NewGuid();
+        var set = await Create(admin, "WatchOrders/Sets", new { Name = named, Visibility = "global", ArtworkSource = fightClub });
+        await AddEntry(admin, await Create(admin, $"WatchOrders/Sets/{set}/Orders", new { Name = "Order" }), "movie", fightClub);
+        await Create(admin, "WatchOrders/Sets", new { Name = plain, Visibility = "global" });
+
+        var movie = File.ReadAllBytes(Path.Combine(host.DataDir, "images", "fight-club.png"));
+        using var resource = typeof(Jellyfin.Plugin.WatchOrders.Plugin).Assembly.GetManifestResourceStream("Jellyfin.Plugin.WatchOrders.watch-orders.png")!;
+        var icon = new byte[resource.Length];
+        resource.ReadExactly(icon);
+        var root = await RootId(admin);
+        var setFolder = await Child(admin, root, named);
+        await Until(() => Image(admin, setFolder), image => image.SequenceEqual(movie));
+        await Until(async () => await Image(admin, await Child(admin, await Child(admin, setFolder, "Order"), "Fight Club")), image => image.SequenceEqual(movie));
+        await Until(async () => await Image(admin, await Child(admin, root, plain)), image => image.SequenceEqual(icon));
+    }
+
+    [Fact]
     public async Task OthersPersonalSetsAndHiddenSetsStayOut()
     {
         using var admin = host.Client("admin-token");
@@ -166,6 +187,12 @@ public sealed class NativeTests(HostFixture host)
     }
 
     private static async Task<string[]> Ids(HttpClient client, string route) => (await client.GetFromJsonAsync<string[]>(route))!;
+
+    private static async Task<byte[]> Image(HttpClient client, string itemId)
+    {
+        using var response = await client.GetAsync($"Items/{itemId}/Images/Primary");
+        return response.IsSuccessStatusCode ? await response.Content.ReadAsByteArrayAsync() : [];
+    }
 
     internal static async Task<HttpStatusCode> ImageStatus(HttpClient client, string itemId)
     {
