@@ -58,6 +58,7 @@ public sealed class LibraryManager : ILibraryManager, IItemRepository
     public void Load(string file)
     {
         var records = File.Exists(file) ? JsonSerializer.Deserialize<ItemRecord[]>(File.ReadAllText(file), JsonDefaults.Options) ?? [] : [];
+        var dataDir = Path.GetDirectoryName(Path.GetFullPath(file))!;
         foreach (var r in records)
         {
             BaseItem item = r.Type switch
@@ -102,7 +103,7 @@ public sealed class LibraryManager : ILibraryManager, IItemRepository
             item.DateCreated = item.DateModified = item.DateLastSaved = DateTime.UtcNow;
             if (r.Image is not null)
             {
-                var image = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(file))!, r.Image);
+                var image = Path.Combine(dataDir, r.Image);
                 item.SetImage(new ItemImageInfo { Type = ImageType.Primary, Path = image, DateModified = File.GetLastWriteTimeUtc(image) }, 0);
             }
 
