@@ -12,7 +12,7 @@ using System.Text.Json;
 
 namespace Jellyfin.Plugin.WatchOrders.Services;
 
-public sealed record NumberSelection(
+public sealed partial record NumberSelection(
     IReadOnlyList<NumberRange> Ranges,
     bool IncludesSpecial)
 {

@@ -9,7 +9,6 @@ using Microsoft.Extensions.Logging;
 
 namespace Jellyfin.Plugin.WatchOrders.Services;
 
-public sealed record SeasonBrowseItem(int SourceIndex, int EpisodeNumber, BaseItem Item, string Name);
 public sealed class WatchOrderProjection
 {
 	private readonly Native.NativeWatchOrderSyncService nativeSync;

@@ -155,7 +155,7 @@ public sealed class WatchOrderExpansionService
                     ? ResolveLeaf(entry, null, context)
                     : ResolveReference(entry, ExpectedKinds(entry.Type), context);
                 var itemAvailability = item is null ? EntryAvailability.Missing :
-                    item.IsVisible(user, false) ? EntryAvailability.Available : EntryAvailability.Restricted;
+                    user is null || item.IsVisible(user, false) ? EntryAvailability.Available : EntryAvailability.Restricted;
                 // Only an available leaf carries its item for the card; show and collection
                 // entries report availability with a null item.
                 return (entry, itemAvailability == EntryAvailability.Available && WatchOrderEntryTypes.IsLeaf(entry.Type) ? item : null, itemAvailability);

@@ -105,8 +105,11 @@ public sealed class WatchOrderProgressService
         // from the current leaves.
         if (nativeSync.IsShowSeasonFolder(context.ParentId)) { store.ClearProgress(context.OrderId, user.Id, ResetScopes(context, user).Select(scope => scope.ScopeKey)); return; }
         var records = store.GetProgressResetRecords(context.OrderId, user.Id);
-        // Only the entry itself and its direct child entries are matched.
-        var entries = store.GetEntries(context.OrderId).Where(entry => entry.Id == context.EntryId || entry.ParentEntryId == context.EntryId).Select(entry => entry.Id).ToHashSet();
+        // The entry itself and its child entries at any depth are matched; each pass adds the
+        // children of the entries found so far.
+        var all = store.GetEntries(context.OrderId);
+        var entries = new HashSet<Guid> { context.EntryId.Value };
+        for (var count = 0; count != entries.Count;) { count = entries.Count; entries.UnionWith(all.Where(entry => entry.ParentEntryId is { } parent && entries.Contains(parent)).Select(entry => entry.Id).ToArray()); }
         store.ClearProgress(context.OrderId, user.Id, records.Where(record => entries.Contains(record.EntryId)).Select(record => record.ScopeKey));
     }
     private IEnumerable<WatchOrderProgressResetScope> ResetScopes(WatchOrderProgressContext context, User user) { foreach (var child in nativeSync.GetProgressChildren(context, user)) { foreach (var leaf in Leaves(child, user)) { yield return ResetScope(leaf); } } }

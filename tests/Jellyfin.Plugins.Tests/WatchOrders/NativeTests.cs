@@ -119,7 +119,8 @@ public sealed class NativeTests(HostFixture host)
         var name = "Progress " + Guid.NewGuid();
         var set = await Create(bob, "WatchOrders/Sets", new { Name = name, Visibility = "personal" });
         var order = await Create(bob, $"WatchOrders/Sets/{set}/Orders", new { Name = "Order" });
-        await AddEntry(bob, order, "season", null, "1-", 2);
+        var outer = await AddEntry(bob, order, "folder", null);
+        await AddEntry(bob, order, "season", null, "1-", 2, await AddEntry(bob, order, "folder", null, parent: outer));
         var orderFolder = await Child(bob, await Child(bob, await RootId(bob), name), "Order");
         var body = new { ParentId = orderFolder };
         await Until(() => Watched(bob, orderFolder), count => count is not null);
@@ -134,6 +135,10 @@ public sealed class NativeTests(HostFixture host)
         Assert.Equal(0, await Watched(bob, orderFolder));
         (await bob.PostAsJsonAsync("WatchOrders/Native/Progress/Clear", body)).EnsureSuccessStatusCode();
         Assert.Equal(2, await Watched(bob, orderFolder));
+        // Clearing the outer folder also clears the resets of the season nested two folders deep.
+        (await bob.PostAsJsonAsync("WatchOrders/Native/Progress/Reset", body)).EnsureSuccessStatusCode();
+        (await bob.PostAsJsonAsync("WatchOrders/Native/Progress/Clear", new { ParentId = orderFolder, ItemId = await Child(bob, orderFolder, "Folder") })).EnsureSuccessStatusCode();
+        Assert.Equal(2, await Watched(bob, orderFolder));
     }
 
     /// <summary>The watched count of the order's only entry, or null before the sync made its folders.</summary>
@@ -146,13 +151,14 @@ public sealed class NativeTests(HostFixture host)
     private static async Task SetShowMissing(HttpClient client, bool show)
         => (await client.PutAsJsonAsync("WatchOrders/Preferences", new { ShowMissingItems = show })).EnsureSuccessStatusCode();
 
-    private static Task AddEntry(HttpClient client, string order, string type, string? item, string selection = "", int season = 0)
+    private static Task<string> AddEntry(HttpClient client, string order, string type, string? item, string selection = "", int season = 0, string? parent = null)
         => Create(client, $"WatchOrders/Orders/{order}/Entries", new
         {
+            ParentEntryId = parent,
             Entry = new
             {
                 Type = type,
-                DisplayName = type == "season" ? "Season" : "",
+                DisplayName = type switch { "season" => "Season", "folder" => "Folder", _ => "" },
                 JellyfinItemId = item,
                 Selection = selection,
                 CollectionOrder = "",

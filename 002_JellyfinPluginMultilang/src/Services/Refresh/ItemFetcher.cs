@@ -110,6 +110,7 @@ public sealed class ItemFetcher
         if (localOnly)
         {
             if (cfg.AssetStorageMode != "local") return false;
+            var repairing = NeedsLocalWork(item.ItemId, cfg);
             var stored = _store.GetStoredAssets(item.ItemId);
             var repaired = new List<StoredAsset>();
             foreach (var asset in stored)
@@ -118,7 +119,7 @@ public sealed class ItemFetcher
                 repaired.Add(asset with { Path = path });
             }
             _store.SaveArtwork(item.ItemId, repaired, new Dictionary<string, FetchState>());
-            return true;
+            return repairing;
         }
         var providers = Providers(item, cfg);
         var priority = providers.Select((provider, index) => (provider, index)).ToDictionary(p => p.provider, p => p.index);
