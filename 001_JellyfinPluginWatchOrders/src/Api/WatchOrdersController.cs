@@ -52,7 +52,7 @@ public sealed partial class WatchOrdersController : ControllerBase
     private readonly WatchOrderProgressService _progress;
     /// <summary>
     /// The authorization context and user manager are used only by GetUser; the library manager is
-    /// used only by EnrichReference and SearchItems (WatchOrdersController.2.cs).
+    /// used only by EnrichReference and SearchItems (WatchOrdersController.Search.cs).
     /// </summary>
     private readonly IAuthorizationContext _authorizationContext;
     private readonly IUserManager _userManager;
