@@ -341,9 +341,9 @@ public sealed partial class WatchOrdersController : ControllerBase
         var user = await GetUser().ConfigureAwait(false);
         if (user is null) return Unauthorized();
         if (!TryId(orderId, out var id)) return BadRequest();
-        // Despite its name, GetEditableOrderSet only resolves the owning set and checks
-        // visibility, so CanEdit is still needed after it.
-        var set = GetEditableOrderSet(id, user);
+        // GetOrderSet only resolves the owning set and checks visibility, so CanEdit is still
+        // needed after it.
+        var set = GetOrderSet(id, user);
         if (set is null) return NotFound();
         if (!CanEdit(set, user)) return Forbid();
         if (!_store.UpdateOrder(id, request.Name.Trim(), Optional(request.Description), Optional(request.ArtworkSource))) return NotFound();
@@ -357,7 +357,7 @@ public sealed partial class WatchOrdersController : ControllerBase
         var user = await GetUser().ConfigureAwait(false);
         if (user is null) return Unauthorized();
         if (!TryId(orderId, out var id)) return BadRequest();
-        var set = GetEditableOrderSet(id, user);
+        var set = GetOrderSet(id, user);
         if (set is null) return NotFound();
         if (!CanEdit(set, user)) return Forbid();
         _store.DeleteOrder(id);
@@ -373,7 +373,7 @@ public sealed partial class WatchOrdersController : ControllerBase
         var user = await GetUser().ConfigureAwait(false);
         if (user is null) return Unauthorized();
         if (!TryId(orderId, out var id)) return BadRequest();
-        var set = GetEditableOrderSet(id, user);
+        var set = GetOrderSet(id, user);
         if (set is null) return NotFound();
         if (!CanEdit(set, user)) return Forbid();
         // Only the trimmed name is passed on; the request's other fields are validated but not
@@ -420,7 +420,7 @@ public sealed partial class WatchOrdersController : ControllerBase
         var user = await GetUser().ConfigureAwait(false);
         if (user is null) return Unauthorized();
         if (!TryId(orderId, out var id)) return BadRequest();
-        var set = GetEditableOrderSet(id, user);
+        var set = GetOrderSet(id, user);
         if (set is null) return NotFound();
         if (!CanEdit(set, user)) return Forbid();
         // A blank parent means top level and a blank before means append; either value, if given,
@@ -453,7 +453,7 @@ public sealed partial class WatchOrdersController : ControllerBase
         if (!TryId(entryId, out var id)) return BadRequest();
         var existing = _store.GetEntry(id);
         if (existing is null) return NotFound();
-        var set = GetEditableOrderSet(existing.OrderId, user);
+        var set = GetOrderSet(existing.OrderId, user);
         if (set is null) return NotFound();
         if (!CanEdit(set, user)) return Forbid();
         try
@@ -484,7 +484,7 @@ public sealed partial class WatchOrdersController : ControllerBase
         if (!TryId(entryId, out var id)) return BadRequest();
         var existing = _store.GetEntry(id);
         if (existing is null) return NotFound();
-        var set = GetEditableOrderSet(existing.OrderId, user);
+        var set = GetOrderSet(existing.OrderId, user);
         if (set is null) return NotFound();
         if (!CanEdit(set, user)) return Forbid();
         // The store call receives only the entry id; any effect on child entries is left to the
@@ -506,7 +506,7 @@ public sealed partial class WatchOrdersController : ControllerBase
             request.EntryIds,
             _store.GetEntries(id).Where(entry => Nullable.Equals(entry.ParentEntryId, parent)).Select(entry => entry.Id),
             out var entryIds)) return BadRequest();
-        var set = GetEditableOrderSet(id, user);
+        var set = GetOrderSet(id, user);
         if (set is null) return NotFound();
         if (!CanEdit(set, user)) return Forbid();
         try
@@ -597,7 +597,7 @@ public sealed partial class WatchOrdersController : ControllerBase
         var user = await GetUser().ConfigureAwait(false);
         if (user is null) return Unauthorized();
         if (!TryId(orderId, out var id)) return BadRequest();
-        var set = GetEditableOrderSet(id, user);
+        var set = GetOrderSet(id, user);
         if (set is null) return NotFound();
         if (!CanEdit(set, user)) return Forbid();
         try
@@ -618,7 +618,7 @@ public sealed partial class WatchOrdersController : ControllerBase
         catch (ArgumentException ex) { return BadRequest(new { error = ex.Message }); }
     }
 
-    private WatchOrderSetRecord? GetEditableOrderSet(Guid orderId, User user)
+    private WatchOrderSetRecord? GetOrderSet(Guid orderId, User user)
     {
         var order = _store.GetOrder(orderId);
         // Returns null when the order does not exist or its set is not visible to the user.
