@@ -242,14 +242,14 @@ public sealed class NativeWatchOrderSyncService
                 // order with an https ArtworkSource contributes its own folder, which already
                 // holds the downloaded image, so it always ends the search. Example: order A has
                 // no URL and no artwork item, order B has an https URL, so B's folder is used.
-                var artworkSource = orders
+                var artworkItem = orders
                     .Select(order => !order.ArtworkSource.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
                         ? _expansion.GetArtworkItemForOrder(order.Id)
                         : GetOrCreate<WatchOrderFolder>(OrderPath(order.Id)))
                     .FirstOrDefault(item => item is not null);
                 // The set's own ArtworkSource, if it is a GUID or a valid https URL, takes
                 // precedence over the chosen item.
-                await ApplyImage(setFolder, artworkSource, set.ArtworkSource).ConfigureAwait(false);
+                await ApplyImage(setFolder, artworkItem, set.ArtworkSource).ConfigureAwait(false);
                 await Save(setFolder, cancellationToken).ConfigureAwait(false);
                 setFolder.Children = null;
             }

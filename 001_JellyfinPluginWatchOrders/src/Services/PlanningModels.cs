@@ -77,9 +77,9 @@ public sealed record SeasonSelection(
             }
 
             var alias = match.Groups[1].Value;
-            var source = Array.FindIndex(normalizedSources, value =>
+            var sourceIndex = Array.FindIndex(normalizedSources, value =>
                 string.Equals(value.Alias, alias, StringComparison.OrdinalIgnoreCase));
-            if (source < 0)
+            if (sourceIndex < 0)
             {
                 throw new ArgumentException($"No season has the alias '{alias}'.");
             }
@@ -101,7 +101,7 @@ public sealed record SeasonSelection(
                 throw new ArgumentException("Episode ranges must run from lower to higher numbers.");
             }
 
-            parts.Add(new SeasonEpisodeRange(source, first, second));
+            parts.Add(new SeasonEpisodeRange(sourceIndex, first, second));
         }
 
         var requestedEpisodes = parts.Sum(part => part.End is null ? 1L : (long)part.End.Value - part.Start + 1L);

@@ -52,10 +52,10 @@ public sealed class WatchOrderProgressService
             });
             // A folder child is marked as navigable only when it resolves to its own progress
             // context. Non-folder children are always marked navigable.
-            var grouping = child.Item.IsFolder ? nativeSync.GetProgressContext(child.Item.Id, user) : null;
+            var childContext = child.Item.IsFolder ? nativeSync.GetProgressContext(child.Item.Id, user) : null;
             // LastResetUtc is the newest reset among the child's leaves. Nullable Max skips nulls
             // and gives null when no leaf has been reset.
-            items.Add(new(child.Item.Id.ToString("N"), child.Item.Name, child.Item.IsFolder, !child.Item.IsFolder || grouping is not null, leaves.Length, watched, leaves.Select(leaf => records.GetValueOrDefault(leaf.ScopeKey)?.ResetUtc).Max()));
+            items.Add(new(child.Item.Id.ToString("N"), child.Item.Name, child.Item.IsFolder, !child.Item.IsFolder || childContext is not null, leaves.Length, watched, leaves.Select(leaf => records.GetValueOrDefault(leaf.ScopeKey)?.ResetUtc).Max()));
         }
         return new(true, context.Name, items.Select(item => item.LastResetUtc).Max(), items);
     }
