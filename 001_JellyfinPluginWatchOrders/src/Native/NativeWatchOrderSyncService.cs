@@ -316,8 +316,7 @@ public sealed class NativeWatchOrderSyncService
             return _expansion.GetEntryMedia(entry.Id, user);
         }
 
-        var children = ProjectEntries(order.Id, entry.Id, user).Select(child => child.Item).ToArray();
-        return children;
+        return ProjectEntries(order.Id, entry.Id, user).Select(child => child.Item).ToArray();
     }
 
     public IReadOnlyList<BaseItem> GetShowSeasonItems(Guid entryId, Guid seasonId, Jellyfin.Database.Implementations.Entities.User user)
