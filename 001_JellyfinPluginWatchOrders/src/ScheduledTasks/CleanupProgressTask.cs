@@ -85,7 +85,7 @@ public sealed class CleanupProgressTask : IScheduledTask
                     // Folders are expanded into their season episodes; other children count as
                     // single items.
                     positionCandidates = _expansion.GetEntryMedia(record.EntryId, null)
-                        .SelectMany(child => child is Folder folder ? _expansion.GetSeasonEpisodes(folder, null) : (IReadOnlyList<BaseItem>)new[] { child })
+                        .SelectMany(child => child is Folder folder ? _expansion.GetSeasonEpisodes(folder, null) : new[] { child })
                         .ToArray();
                     candidates.Add(record.EntryId, positionCandidates);
                 }
