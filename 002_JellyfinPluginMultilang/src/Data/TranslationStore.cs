@@ -21,7 +21,7 @@ public sealed class TranslationStore
     private readonly string _assetsDir;
     private readonly string _dbPath;
     private readonly SemaphoreSlim _maintenance = new(1, 1);
-    private readonly SemaphoreSlim _refreshSlots = new(4, 4);
+    private readonly SemaphoreSlim _refreshSlots = new(MultilangConstants.RefreshConcurrency, MultilangConstants.RefreshConcurrency);
     private const string SchemaSql = @"
 CREATE TABLE IF NOT EXISTS facts (
   item_id TEXT PRIMARY KEY,
@@ -289,7 +289,7 @@ UPDATE facts SET missing_checked_at = 0 WHERE item_id IN
 
     public Task<IDisposable> EnterRefreshAsync(CancellationToken ct) => EnterAsync(1, ct);
 
-    public Task<IDisposable> EnterMaintenanceAsync(CancellationToken ct) => EnterAsync(4, ct);
+    public Task<IDisposable> EnterMaintenanceAsync(CancellationToken ct) => EnterAsync(MultilangConstants.RefreshConcurrency, ct);
 
     private async Task<IDisposable> EnterAsync(int slots, CancellationToken ct)
     {

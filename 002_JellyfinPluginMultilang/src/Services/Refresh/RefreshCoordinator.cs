@@ -11,7 +11,7 @@ public sealed class RefreshCoordinator : IDisposable
 
     public SemaphoreSlim ScanMutex { get; } = new(1, 1);
 
-    public RefreshCoordinator(int concurrency = 4)
+    public RefreshCoordinator(int concurrency = MultilangConstants.RefreshConcurrency)
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(concurrency, 1);
         for (var i = 0; i < concurrency; i++) _ = Task.Run(WorkerLoop);

@@ -143,7 +143,7 @@ public sealed class RefreshService
 
             foreach (var group in ordered.GroupBy(item => item.WorkClass))
             {
-                await Parallel.ForEachAsync(group, new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = cancellationToken }, async (item, ct) =>
+                await Parallel.ForEachAsync(group, new ParallelOptions { MaxDegreeOfParallelism = MultilangConstants.RefreshConcurrency, CancellationToken = cancellationToken }, async (item, ct) =>
                 {
                     ct.ThrowIfCancellationRequested();
                     var scanIndex = Interlocked.Increment(ref index);
@@ -235,7 +235,7 @@ public sealed class RefreshService
         _logger.LogInformation("Manual Multilang refresh started item={ItemId} name={Name} items={Items} includeChildren={IncludeChildren}", itemId, root.Name ?? string.Empty, total, includeChildren);
         foreach (var group in itemsToRefresh.OrderBy(item => item.WorkClass).GroupBy(item => item.WorkClass))
         {
-            await Parallel.ForEachAsync(group, new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = cancellationToken }, async (item, ct) =>
+            await Parallel.ForEachAsync(group, new ParallelOptions { MaxDegreeOfParallelism = MultilangConstants.RefreshConcurrency, CancellationToken = cancellationToken }, async (item, ct) =>
         {
             var scanIndex = Interlocked.Increment(ref index);
             Log(cfg.EnableLogging, LogLevel.Information, "Manual Multilang refresh fetch [{Index}/{Total}] item={ItemId} name=\"{Name}\" kind={Kind} tmdb={TmdbId}", scanIndex, total, item.ItemId, item.DisplayName, item.Kind, item.TmdbId);
