@@ -126,7 +126,7 @@ public sealed class ItemFetcher
         var wanted = languages.ToDictionary(lang => lang, BaseLanguage, StringComparer.OrdinalIgnoreCase);
         if (original.Length > 0) wanted["Original"] = BaseLanguage(original);
         var previous = _store.GetStoredAssets(item.ItemId);
-        var selected = previous.Where(sw => wanted.ContainsKey(sw.Language) && priority.ContainsKey(sw.Provider)).ToDictionary(tx => (tx.Language, tx.Kind));
+        var selected = previous.Where(asset => wanted.ContainsKey(asset.Language) && priority.ContainsKey(asset.Provider)).ToDictionary(asset => (asset.Language, asset.Kind));
         var updates = new Dictionary<string, FetchState>();
         var scope = ArtworkScope(item, languages, original, providers);
         foreach (var provider in providers)
