@@ -231,22 +231,22 @@ public sealed partial class MultilangBackupService
             using var zip = ZipFile.OpenRead(archive);
             ValidateManifest(zip);
             var current = NormalizeUserId(currentUserId) ?? currentUserId;
-            var rules = GetUserRuleIds(zip);
-            if (rules.Length == 0)
+            var userIds = GetUserRuleIds(zip);
+            if (userIds.Length == 0)
             {
                 return new BackupImportResult(false, 0, 0, 0, 0, 0, 0, 0, 0, [], false);
             }
 
-            var sourceId = rules.FirstOrDefault(id => id.Equals(current, StringComparison.OrdinalIgnoreCase));
+            var sourceId = userIds.FirstOrDefault(id => id.Equals(current, StringComparison.OrdinalIgnoreCase));
             if (sourceId is null && !string.IsNullOrWhiteSpace(selectedSourceUserId))
             {
                 var selected = NormalizeUserId(selectedSourceUserId) ?? selectedSourceUserId.Trim();
-                sourceId = rules.FirstOrDefault(id => id.Equals(selected, StringComparison.OrdinalIgnoreCase));
+                sourceId = userIds.FirstOrDefault(id => id.Equals(selected, StringComparison.OrdinalIgnoreCase));
             }
 
             if (sourceId is null)
             {
-                return new BackupImportResult(false, 0, 0, 0, 0, 0, 0, 0, 0, rules, true);
+                return new BackupImportResult(false, 0, 0, 0, 0, 0, 0, 0, 0, userIds, true);
             }
 
             var backup = ReadJsonEntry<BackupUserRules>(zip, UserRulesPrefix + sourceId + ".json");
