@@ -69,8 +69,8 @@ public sealed class ItemsProxyPrecacheService
         get
         {
             var port = _configurationManager.GetNetworkConfiguration().InternalHttpPort;
-            var base_ = _applicationHost.GetLocalApiUrl("127.0.0.1", "http", port).TrimEnd('/');
-            return new Uri(base_ + "/");
+            var baseUrl = _applicationHost.GetLocalApiUrl("127.0.0.1", "http", port).TrimEnd('/');
+            return new Uri(baseUrl + "/");
         }
     }
 
@@ -83,8 +83,8 @@ public sealed class ItemsProxyPrecacheService
     {
         try
         {
-            var j = await GetJsonAsync(new Uri(LocalApiUri, $"Users/{userId}/Views"), token).ConfigureAwait(false);
-            var views = j["Items"]?.AsArray() ?? new JsonArray();
+            var viewsJson = await GetJsonAsync(new Uri(LocalApiUri, $"Users/{userId}/Views"), token).ConfigureAwait(false);
+            var views = viewsJson["Items"]?.AsArray() ?? new JsonArray();
             var targets = views.Select(view => new
                 {
                     Id = view?["Id"]?.GetValue<string>() ?? string.Empty,
