@@ -809,15 +809,15 @@ WHERE item_id IN ({idPlaceholders}) AND lang IN ({langPlaceholders});";
             var lang = reader.GetString(1);
             var field = reader.GetString(2);
             var text = reader.GetString(3);
-            if (!result.TryGetValue(itemId, out var langs2))
+            if (!result.TryGetValue(itemId, out var byLang))
             {
-                langs2 = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
-                result[itemId] = langs2;
+                byLang = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+                result[itemId] = byLang;
             }
-            if (!langs2.TryGetValue(lang, out var fields))
+            if (!byLang.TryGetValue(lang, out var fields))
             {
                 fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                langs2[lang] = fields;
+                byLang[lang] = fields;
             }
             fields[field] = text;
         }
@@ -850,17 +850,17 @@ WHERE item_id IN ({idPlaceholders}) AND lang IN ({langPlaceholders});";
             var kind = reader.GetString(1);
             var lang = reader.GetString(2);
             var path = reader.GetString(3);
-            if (!result.TryGetValue(itemId, out var langs2))
+            if (!result.TryGetValue(itemId, out var byKind))
             {
-                langs2 = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
-                result[itemId] = langs2;
+                byKind = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+                result[itemId] = byKind;
             }
-            if (!langs2.TryGetValue(kind, out var kinds))
+            if (!byKind.TryGetValue(kind, out var byLang))
             {
-                kinds = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                langs2[kind] = kinds;
+                byLang = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                byKind[kind] = byLang;
             }
-            kinds[lang] = path;
+            byLang[lang] = path;
         }
         return result;
     }
