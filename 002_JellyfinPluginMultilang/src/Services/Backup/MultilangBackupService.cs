@@ -36,7 +36,7 @@ public sealed partial class MultilangBackupService
     public BackupStorageInfo GetStorageInfo()
     {
         var usage = _store.GetStorageUsage();
-        return new BackupStorageInfo(usage.Item1, usage.Item2);
+        return new BackupStorageInfo(usage.DatabaseBytes, usage.AssetBytes);
     }
 
     public byte[] Export(BackupExportOptions options, PluginConfiguration configuration)
