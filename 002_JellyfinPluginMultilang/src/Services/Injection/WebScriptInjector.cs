@@ -84,7 +84,6 @@ internal static class WebScriptInjector
             return content;
         }
 
-        var trimmed = content.Remove(start, end + EndComment.Length - start);
-        return trimmed;
+        return content.Remove(start, end + EndComment.Length - start);
     }
 }
