@@ -22,11 +22,11 @@ public static class ItemsProxyRequestBuilder
         string userId,
         bool multilangEnabled)
     {
-        var controller = new Uri($"{request.Scheme}://{request.Host}{request.PathBase}/");
+        var baseUri = new Uri($"{request.Scheme}://{request.Host}{request.PathBase}/");
         if (rawUrl.Contains('\\') ||
-            !Uri.TryCreate(controller, rawUrl, out var parsed) ||
-            parsed.Scheme != controller.Scheme ||
-            parsed.Authority != controller.Authority ||
+            !Uri.TryCreate(baseUri, rawUrl, out var parsed) ||
+            parsed.Scheme != baseUri.Scheme ||
+            parsed.Authority != baseUri.Authority ||
             parsed.UserInfo.Length > 0 ||
             parsed.Fragment.Length > 0)
         {
