@@ -15,7 +15,7 @@ using Jellyfin.Plugin.Multilang.Services;
 namespace Jellyfin.Plugin.Multilang.Api;
 
 /// <summary>
-/// Admin-facing plugin configuration contract for the pending-page UI.
+/// Admin-facing plugin configuration contract for the admin page.
 /// </summary>
 [SuppressMessage("Maintainability", "CA1515", Justification = "Public API types must be accessible to external API consumers.")]
 public sealed class AdminConfigDto

@@ -476,7 +476,7 @@ public sealed class ItemsProxyTransformer
         if (string.IsNullOrWhiteSpace(raw)) return null;
         if (Guid.TryParse(raw, out var guid)) return TranslationStore.ToItemId32(guid);
         // JsonSerializer may emit GUIDs in "D" form (with hyphens). Normalize so they match
-        // the 32-char hex item_id we store in translation_store.
+        // the 32-char hex item_id kept in TranslationStore.
         if (raw.Length == 32 && raw.All(Uri.IsHexDigit)) return raw.ToLowerInvariant();
         return null;
     }

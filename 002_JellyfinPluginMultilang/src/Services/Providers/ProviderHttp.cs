@@ -15,7 +15,7 @@ namespace Jellyfin.Plugin.Multilang.Services.Providers
         private static readonly Queue<ProviderHttpRecent> Recent = new();
 
         // HttpCompletionOption.ResponseContentRead makes the retryable attempt cover the
-        // response body and timeout enforcement, matching the prior contract.
+        // response body and timeout enforcement.
         public static async Task<HttpResponseMessage> SendWithRetryAsync(
             HttpClient http,
             HttpRequestMessage request,
