@@ -26,8 +26,10 @@ public sealed class ItemFetcher
     }
 
     public bool NeedsLocalWork(string itemId, PluginConfiguration cfg) =>
-        cfg.AssetStorageMode == "local" && _store.GetStoredAssets(itemId).Any(asset => asset.SourceUrl.Length > 0
-            && (!_store.TryNormalizeLocalAssetPath(asset.Path, out var path) || !File.Exists(path)));
+        cfg.AssetStorageMode == "local" && _store.GetStoredAssets(itemId).Any(NeedsLocalFile);
+
+    private bool NeedsLocalFile(StoredAsset asset) => asset.SourceUrl.Length > 0
+        && (!_store.TryNormalizeLocalAssetPath(asset.Path, out var path) || !File.Exists(path));
 
     public bool NeedsRefresh(RefreshItemInfo item, PluginConfiguration cfg)
     {
@@ -110,8 +112,8 @@ public sealed class ItemFetcher
         if (localOnly)
         {
             if (cfg.AssetStorageMode != "local") return false;
-            var repairing = NeedsLocalWork(item.ItemId, cfg);
             var stored = _store.GetStoredAssets(item.ItemId);
+            var repairing = stored.Any(NeedsLocalFile);
             var repaired = new List<StoredAsset>();
             foreach (var asset in stored)
             {
